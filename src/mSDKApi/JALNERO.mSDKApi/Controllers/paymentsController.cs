@@ -39,7 +39,7 @@ namespace JALNERO.mSDKApi.Controllers
         }
         private string OppwaUrl_Produccion = "0";
 
-        private string OppwaUrl_Test = "https://test.oppwa.com/v1/";
+        private string OppwaUrl_Test = System.Configuration.ConfigurationManager.AppSettings["OppwaUrl_Test"] ?? "https://test.oppwa.com/v1/";
         private string OppwaUrl_Prod = "https://oppwa.com/v1/";
         private string Merchant_Bearer = "YOUR_BEARER_TOKEN";
         private string Merchant_Entity= "YOUR_ENTITY_ID";

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="JALNERO.mSDKApi.WebApiApplication" Language="C#" %>
