@@ -100,13 +100,13 @@ namespace OppwaStub
                 ["holder"] = form["card.holder"]
             };
             bool valid = Luhn(number) && NotExpired(form["card.expiryMonth"], form["card.expiryYear"]);
-            bool register = valid && checkout["createRegistration"] == "true";
+            string registrationId = valid && checkout["createRegistration"] == "true" ? NewId() : null;
             JObject payment = Payment(valid ? "000.000.000" : "800.100.151",
                 valid ? "Transaction succeeded" : "transaction declined (invalid card)",
                 "DB", checkout["amount"], checkout["currency"], checkout["merchantTransactionId"], form["paymentBrand"], card,
-                register ? NewId() : null);
-            if (register)
-                registrations[payment["registrationId"].ToString()] = payment;
+                registrationId);
+            if (registrationId != null)
+                registrations[registrationId] = payment;
             checkoutPayments[id] = payment;
             return payment;
         }
