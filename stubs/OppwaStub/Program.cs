@@ -59,7 +59,8 @@ namespace OppwaStub
             if (!auth.StartsWith("Bearer ") || auth.Substring(7).Trim() == "" || string.IsNullOrEmpty(form["entityId"]))
                 return Result("800.900.300", "invalid authentication information");
 
-            string[] path = request.Url.AbsolutePath.Trim('/').Split('/');
+            // The path as sent, so that an escaped slash stays inside its segment.
+            string[] path = request.RawUrl.Split('?')[0].Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
             string route = request.HttpMethod + " " + string.Join("/", path.Select((part, i) => i == 2 ? "{id}" : part));
             string id = path.Length > 2 ? path[2] : null;
             switch (route)

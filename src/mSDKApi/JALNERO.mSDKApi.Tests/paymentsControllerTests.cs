@@ -99,6 +99,7 @@ namespace JALNERO.mSDKApi.Tests
             Assert.Equal(token, rsp.Value<string>("RegistrationId"));
             Assert.Equal("545454", rsp.Value<string>("CardBin"));
             Assert.Equal("5.00", rsp.Value<string>("DetailTotal"));
+            Assert.Equal("registration does not exist", Get("token_payment/?Token=" + token + "%2Fx&Valor_Total=5.00").Value<string>("ResultDescription"));
         }
 
         [Fact]
@@ -125,12 +126,15 @@ namespace JALNERO.mSDKApi.Tests
             JObject tooMuch = Get("refund/?id=" + paymentId + "&ValorTotal=8.00");
             Assert.Equal("0", tooMuch.Value<string>("ResultStatus"));
             Assert.Equal("cannot refund", tooMuch.Value<string>("ResultDescription"));
+            Assert.Equal("cannot find transaction", Get("refund/?id=" + paymentId + "%2Fx&ValorTotal=1.00").Value<string>("ResultDescription"));
         }
 
         [Fact]
         public void TokenDelete_DeletesTheToken()
         {
             string token = NewToken();
+            // An id is one segment of the gateway's path, slash and all.
+            Assert.Equal("registration does not exist", Get("token_delete/?id=" + token + "%2Fx").Value<string>("MsjRsp"));
             Assert.Equal("OK", Get("token_delete/?id=" + token).Value<string>("CodRsp"));
 
             JObject rsp = Get("token_payment/?Token=" + token + "&Valor_Total=5.00");

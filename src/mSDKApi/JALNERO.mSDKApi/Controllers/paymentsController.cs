@@ -187,7 +187,7 @@ namespace JALNERO.mSDKApi.Controllers
                 NameValueCollection query2 = request.RequestUri.ParseQueryString();
                 Log("Token delete: " + query2.ToString());
                 //Variables de salida
-                var client = new RestClient(gateway + "registrations/"+query2["id"]);
+                var client = new RestClient(gateway + "registrations/"+Uri.EscapeDataString(query2["id"] ?? ""));
                 client.Timeout = -1;
                 var RestRequest = new RestRequest(Method.DELETE);
                 RestRequest.AddHeader("Authorization", "Bearer " + Merchant_Bearer);
@@ -254,7 +254,7 @@ namespace JALNERO.mSDKApi.Controllers
                 NameValueCollection query2 = request.RequestUri.ParseQueryString();
                 Log("Valores pago con token: " + query2.ToString());
                 //Variables de salida
-                var client = new RestClient(gateway+"registrations/" + query2["Token"] + "/payments");
+                var client = new RestClient(gateway+"registrations/" + Uri.EscapeDataString(query2["Token"] ?? "") + "/payments");
                 client.Timeout = -1;
                 var RestRequest = new RestRequest(Method.POST);
                 RestRequest.AddHeader("Content-Type", "application/x-www-form-urlencoded");
@@ -350,7 +350,7 @@ namespace JALNERO.mSDKApi.Controllers
                 NameValueCollection query2 = request.RequestUri.ParseQueryString();
                 Log("Valores Status: " + query2.ToString());
                 //Variables de salida
-                var client = new RestClient(gateway + "checkouts/" + query2["checkoutId"]?.ToString() + "/payment");
+                var client = new RestClient(gateway + "checkouts/" + Uri.EscapeDataString(query2["checkoutId"] ?? "") + "/payment");
                 client.Timeout = -1;
                 var RestRequest = new RestRequest(Method.GET);
                 RestRequest.AddHeader("Content-Type", "application/x-www-form-urlencoded");
@@ -477,7 +477,7 @@ namespace JALNERO.mSDKApi.Controllers
                 NameValueCollection query2 = request.RequestUri.ParseQueryString();
                 Log("Refund Status: " + query2.ToString());
                 //Variables de salida
-                var client = new RestClient(gateway + "payments/" + query2["id"]?.ToString());
+                var client = new RestClient(gateway + "payments/" + Uri.EscapeDataString(query2["id"] ?? ""));
                 client.Timeout = -1;
                 var RestRequest = new RestRequest(Method.POST);
                 RestRequest.AddHeader("Content-Type", "application/x-www-form-urlencoded");
