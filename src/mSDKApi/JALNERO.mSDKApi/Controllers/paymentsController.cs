@@ -18,7 +18,7 @@ namespace JALNERO.mSDKApi.Controllers
             using (EventLog log = new EventLog("Application"))
             {
                 log.Source = "Application";
-                log.WriteEntry(Mensaje, System.Diagnostics.EventLogEntryType.Information, 101, (short)1);
+                log.WriteEntry(Mensaje, EventLogEntryType.Information, 101, 1);
             }
             return true;
         }
@@ -411,7 +411,7 @@ namespace JALNERO.mSDKApi.Controllers
                 var RestRequest = new RestRequest(Method.GET);
                 RestRequest.AddHeader("Authorization", "Bearer " + Merchant_Bearer);
                 RestRequest.AddParameter("entityId", Merchant_Entity);
-                RestRequest.AddParameter("merchantTransactionId", query2["merchantTransactionId"]?.ToString());
+                RestRequest.AddParameter("merchantTransactionId", query2["merchantTransactionId"]);
                 IRestResponse response = client.Execute(RestRequest);
                 JObject data = JObject.Parse(response.Content);
                 Log("Find Raw Result: " + data.ToString());
