@@ -122,8 +122,7 @@ namespace JALNERO.mSDKApi.Controllers
                 rpta.MsjRsp = ex.Message;
                 Log("Error generando CheckOut: " + gateway + "\n\n" + ex.Message);
             }
-            HttpResponseMessage response2 = Request.CreateResponse(HttpStatusCode.OK, JObject.FromObject(rpta));
-            return response2;
+            return Request.CreateResponse(HttpStatusCode.OK, JObject.FromObject(rpta));
         }
 
         [HttpGet]
@@ -168,8 +167,7 @@ namespace JALNERO.mSDKApi.Controllers
                 rpta.MsjRsp = ex.Message;
                 Log("Error generando token: " + ex.Message);
             }
-            HttpResponseMessage response2 = Request.CreateResponse(HttpStatusCode.OK, JObject.FromObject(rpta));
-            return response2;
+            return Request.CreateResponse(HttpStatusCode.OK, JObject.FromObject(rpta));
         }
 
         [HttpGet]
@@ -212,8 +210,7 @@ namespace JALNERO.mSDKApi.Controllers
                 rpta.MsjRsp = ex.Message;
                 Log("Error eliminando token: " + ex.Message);
             }
-            HttpResponseMessage response2 = Request.CreateResponse(HttpStatusCode.OK, JObject.FromObject(rpta));
-            return response2;
+            return Request.CreateResponse(HttpStatusCode.OK, JObject.FromObject(rpta));
         }
 
         public class OppwaRespuestaStatus
@@ -331,8 +328,7 @@ namespace JALNERO.mSDKApi.Controllers
                 rpta.MsjRsp = ex.Message;
                 Log("Error obteniendo Status: " + ex.Message);
             }
-            HttpResponseMessage response2 = Request.CreateResponse(HttpStatusCode.OK, JObject.FromObject(rpta));
-            return response2;
+            return Request.CreateResponse(HttpStatusCode.OK, JObject.FromObject(rpta));
         }
 
         [HttpGet]
@@ -387,8 +383,7 @@ namespace JALNERO.mSDKApi.Controllers
                 rpta.MsjRsp = ex.Message;
                 Log("Error obteniendo Status: " + ex.Message);
             }
-            HttpResponseMessage response2 = Request.CreateResponse(HttpStatusCode.OK, JObject.FromObject(rpta));
-            return response2;
+            return Request.CreateResponse(HttpStatusCode.OK, JObject.FromObject(rpta));
         }
 
         [HttpGet]
@@ -458,8 +453,7 @@ namespace JALNERO.mSDKApi.Controllers
                 rpta.MsjRsp = ex.Message;
                 Log("Error obteniendo Status: " + ex.Message);
             }
-            HttpResponseMessage response2 = Request.CreateResponse(HttpStatusCode.OK, JObject.FromObject(rpta));
-            return response2;
+            return Request.CreateResponse(HttpStatusCode.OK, JObject.FromObject(rpta));
         }
 
         [HttpGet]
@@ -522,8 +516,7 @@ namespace JALNERO.mSDKApi.Controllers
                 rpta.MsjRsp = ex.Message;
                 Log("Error obteniendo Status: " + ex.Message);
             }
-            HttpResponseMessage response2 = Request.CreateResponse(HttpStatusCode.OK, JObject.FromObject(rpta));
-            return response2;
+            return Request.CreateResponse(HttpStatusCode.OK, JObject.FromObject(rpta));
         }
 
     }
