@@ -109,11 +109,11 @@ namespace JALNERO.mSDKApi.Controllers
                 Log("Request: " + RequestParaLog(RestRequest));
                 IRestResponse response = client.Execute(RestRequest);
                 Log("CheckOut Raw Result: " + response.ErrorMessage + "--------------" + response.ResponseStatus + "----------------" + response.Content);
-                JObject jsonCreateCustomer = JObject.Parse(response.Content);
-                string code = jsonCreateCustomer["result"]["code"]?.ToString();
+                JObject data = JObject.Parse(response.Content);
+                string code = data["result"]["code"]?.ToString();
                 rpta.CodRsp = (code == "000.200.100") ? "OK" : "ER";
-                rpta.MsjRsp = jsonCreateCustomer["result"]["description"]?.ToString();
-                rpta.checkoutId = jsonCreateCustomer["id"]?.ToString();
+                rpta.MsjRsp = data["result"]["description"]?.ToString();
+                rpta.checkoutId = data["id"]?.ToString();
                 Log("Request Response: " + JObject.FromObject(rpta).ToString());
             }
             catch (Exception ex)
