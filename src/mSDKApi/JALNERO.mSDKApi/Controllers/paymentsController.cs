@@ -412,33 +412,33 @@ namespace JALNERO.mSDKApi.Controllers
                 Log("Find Raw Result: " + data.ToString());
                 if (data["payments"]?.Count() > 0)
                 {
-                    List<OppwaRespuestaStatus> rpta2 = new List<OppwaRespuestaStatus>();
+                    List<OppwaRespuestaStatus> pagos = new List<OppwaRespuestaStatus>();
                     for (int i = 0; i < data["payments"]?.Count(); i++)
                     {
-                        rpta2.Add(new OppwaRespuestaStatus());
+                        pagos.Add(new OppwaRespuestaStatus());
                         string code = data["payments"][i]["result"]["code"]?.ToString();
-                        rpta2[i].CodRsp = code != "" ? "OK" : "ER";
-                        rpta2[i].MsjRsp = data["payments"][i]["result"]["description"]?.ToString() ?? "";
-                        rpta2[i].ResultId = data["payments"][i]["id"]?.ToString() ?? "";
-                        rpta2[i].ResultCode = code;
-                        rpta2[i].ResultStatus = (code == "000.000.000" || code == "000.300.000") ? "1" : "0";
-                        rpta2[i].ResultDescription = data["payments"][i]["result"]["description"]?.ToString() ?? "";
-                        rpta2[i].CardBrand = data["payments"][i]["paymentBrand"]?.ToString() ?? "";
-                        rpta2[i].CardBin = data["payments"][i]["card"]?["bin"]?.ToString() ?? "";
-                        rpta2[i].CardLast4 = data["payments"][i]["card"]?["last4Digits"]?.ToString() ?? "";
-                        rpta2[i].CardHolder = data["payments"][i]["card"]?["holder"]?.ToString() ?? "";
-                        rpta2[i].DetailResponse = data["payments"][i]["resultDetails"]?["Response"]?.ToString() ?? "";
-                        rpta2[i].DetailAuth = data["payments"][i]["resultDetails"]?["AuthCode"]?.ToString() ?? "";
-                        rpta2[i].DetailBatchNo = data["payments"][i]["resultDetails"]?["BatchNo"]?.ToString() ?? "";
-                        rpta2[i].DetailRef = data["payments"][i]["resultDetails"]?["ReferenceNo"]?.ToString() ?? "";
-                        rpta2[i].DetailExtDesc = data["payments"][i]["resultDetails"]?["ExtendedDescription"]?.ToString() ?? "";
-                        rpta2[i].DetailAcquirer = data["payments"][i]["resultDetails"]?["AcquirerCode"]?.ToString() ?? "";
-                        rpta2[i].DetailInterest = data["payments"][i]["resultDetails"]?["Interest"]?.ToString() ?? "";
-                        rpta2[i].DetailTotal = data["payments"][i]["resultDetails"]?["TotalAmount"]?.ToString() ?? "";
+                        pagos[i].CodRsp = code != "" ? "OK" : "ER";
+                        pagos[i].MsjRsp = data["payments"][i]["result"]["description"]?.ToString() ?? "";
+                        pagos[i].ResultId = data["payments"][i]["id"]?.ToString() ?? "";
+                        pagos[i].ResultCode = code;
+                        pagos[i].ResultStatus = (code == "000.000.000" || code == "000.300.000") ? "1" : "0";
+                        pagos[i].ResultDescription = data["payments"][i]["result"]["description"]?.ToString() ?? "";
+                        pagos[i].CardBrand = data["payments"][i]["paymentBrand"]?.ToString() ?? "";
+                        pagos[i].CardBin = data["payments"][i]["card"]?["bin"]?.ToString() ?? "";
+                        pagos[i].CardLast4 = data["payments"][i]["card"]?["last4Digits"]?.ToString() ?? "";
+                        pagos[i].CardHolder = data["payments"][i]["card"]?["holder"]?.ToString() ?? "";
+                        pagos[i].DetailResponse = data["payments"][i]["resultDetails"]?["Response"]?.ToString() ?? "";
+                        pagos[i].DetailAuth = data["payments"][i]["resultDetails"]?["AuthCode"]?.ToString() ?? "";
+                        pagos[i].DetailBatchNo = data["payments"][i]["resultDetails"]?["BatchNo"]?.ToString() ?? "";
+                        pagos[i].DetailRef = data["payments"][i]["resultDetails"]?["ReferenceNo"]?.ToString() ?? "";
+                        pagos[i].DetailExtDesc = data["payments"][i]["resultDetails"]?["ExtendedDescription"]?.ToString() ?? "";
+                        pagos[i].DetailAcquirer = data["payments"][i]["resultDetails"]?["AcquirerCode"]?.ToString() ?? "";
+                        pagos[i].DetailInterest = data["payments"][i]["resultDetails"]?["Interest"]?.ToString() ?? "";
+                        pagos[i].DetailTotal = data["payments"][i]["resultDetails"]?["TotalAmount"]?.ToString() ?? "";
 
                     }
                     //Obtenemos el último pago
-                    rpta = rpta2[rpta2.Count - 1];
+                    rpta = pagos[pagos.Count - 1];
                 }
                 else
                 {
